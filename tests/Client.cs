@@ -23,6 +23,8 @@ namespace Tests
         {
             using (var client = new TcpClient("127.0.0.1", port))
             {
+                // A server that stopped accepting fails the test instead of hanging it.
+                client.ReceiveTimeout = 10000;
                 var stream = client.GetStream();
                 var bytes = Encoding.UTF8.GetBytes(request);
                 stream.Write(bytes, 0, bytes.Length);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net.Sockets;
 using System.Threading;
 using System.Xml;
 using Tracealyzer.Licensing.Server;
@@ -135,13 +136,18 @@ namespace Tests
         }
 
         [Fact]
-        public void UnreadableRequestGetsErrorAndServingGoesOn()
+        public void UnreadableOrDroppedRequestLeavesServingGoingOn()
         {
             StartServer(Set(Seats(1)));
 
             Assert.Equal("Error", Client.Send(port, "<LicenseRequest><ProductGuid>x")["Result"].InnerText);
             Assert.Equal("Error", Send("UnknownRequest", "node-1")["Result"].InnerText);
             Assert.Contains(log, line => line.StartsWith("[WARN]"));
+            using (var dropped = new TcpClient("127.0.0.1", port))
+            {
+                dropped.GetStream().Write(new byte[] { (byte)'<' }, 0, 1);
+                dropped.Client.LingerState = new LingerOption(true, 0);
+            }
             Assert.Equal("Granted", Send("LicenseRequest", "node-1")["Result"].InnerText);
         }
     }

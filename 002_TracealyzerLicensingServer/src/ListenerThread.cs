@@ -50,8 +50,9 @@ namespace Tracealyzer.Licensing.Server
 							Serve(client);
 						}
 					}
-					// Stop closes the listener, which ends a pending accept with one of these.
-					catch (Exception e) when (stopped && (e is SocketException || e is ObjectDisposedException))
+					// A client that drops its connection ends only its own request. Stop closes the
+					// listener, which ends a pending accept with one of these, and then the loop.
+					catch (Exception e) when (e is IOException || e is SocketException || e is ObjectDisposedException)
 					{
 					}
 				}
