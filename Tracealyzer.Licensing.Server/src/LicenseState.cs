@@ -179,17 +179,17 @@ namespace Tracealyzer.Licensing.Server
 									issuedLicense.Node = XmlHelper.GetChildText(issuedLicElem, "NodeId");
 									issuedLicense.NodeName = XmlHelper.GetChildText(issuedLicElem, "NodeHostName");
 									issuedLicense.IssueTime = DateTime.ParseExact(XmlHelper.GetChildText(issuedLicElem, "Issued"), "yyyy-MM-dd HH:mm:ss", CultureInfo.CurrentCulture, DateTimeStyles.AssumeUniversal).ToUniversalTime();
-									bool dispAutoRnw = false;
+									bool disableAutoRenew = false;
 
 									// A missing or unparsable DisableAutoRenew value falls back to
 									// false, so the seat keeps renewing.
 									try
 									{
-										dispAutoRnw = bool.Parse(XmlHelper.GetChildText(issuedLicElem, "DisableAutoRenew"));
+										disableAutoRenew = bool.Parse(XmlHelper.GetChildText(issuedLicElem, "DisableAutoRenew"));
 									}
 									catch { }
 
-									issuedLicense.DisableAutoRenew = dispAutoRnw;
+									issuedLicense.DisableAutoRenew = disableAutoRenew;
 
 									issued.Add(issuedLicense);
 								}
